@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using JalnoRel.OAIRSOpenAPIDesktop.Services;
-using JalnoRel.OAIRSOpenAPIDesktop.Services.OALocalData;
+using static JalnoRel.OAIRSOpenAPIDesktop.Services.OALocalData;
 using static JalnoRel.OAIRSOpenAPIDesktop.Services.ConstDef;
 using static JalnoRel.OAIRSOpenAPIDesktop.Services.OAUtils;
 
@@ -254,7 +254,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
                     isError = true;
                     AddToLog("CustomerVatNumber invalid", "E");
                 }
-                else if (oALocalParams.CustomerVatNumber.Trim() == oALocalParams.BusinessBIDNumber.Trim())
+                else if (oALocalParams.CustomerVatNumber.Trim() == oALocalParams.BusinessBIDNumber?.Trim())
                 {
                     AddToLog($"CustomerVatNumber cannot be the same as BusinessIDNumber", "E");
                 }

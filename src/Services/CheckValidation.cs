@@ -2,7 +2,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
 {
     public static class CheckValidation
     {
-        public static bool CheckPIDOrBIDNunberValidation(string field,bool nullIsTrue)
+        public static bool CheckPIDOrBIDNunberValidation(string field,bool nullIsTrue = false)
         {
             int Mone = 0;
             int Digit;

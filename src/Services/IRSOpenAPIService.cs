@@ -1,7 +1,7 @@
-using IRSOpenApiData;
+using static JalnoRel.OAIRSOpenAPIDesktop.Services.IRSOpenApiData;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using JalnoRel.OAIRSOpenAPIDesktop.IRSOpenApiData;
+using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -223,20 +223,31 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
         private string GetShaamGetAuthorizationUri()
         {
             if (ConstDef.IsDebugVer) 
-                return _shaamGetAuthorizationUriDebug;
-            return _shaamGetAuthorizationUri;
+                return ShaamAddress(_shaamGetAuthorizationUriDebug);
+            return ShaamAddress(_shaamGetAuthorizationUri);
         }
         private string GetShaamLongTimeTokenUri()
         {
             if (ConstDef.IsDebugVer)
-                return _shaamLongTimeTokenUriDebug;
-            return _shaamLongTimeTokenUri;
+                return ShaamAddress(_shaamLongTimeTokenUriDebug);
+            return ShaamAddress(_shaamLongTimeTokenUri);
         }
         private string GetShaamInvoicesApprovalUri()
         {
             if (ConstDef.IsDebugVer)
-                return _shaamInvoicesApprovalUriDebug;
-            return _shaamInvoicesApprovalUri;
+                return ShaamAddress(_shaamInvoicesApprovalUriDebug);
+            return ShaamAddress(_shaamInvoicesApprovalUri);
+        }
+        /// <summary>
+        /// The IRS_OPENAPI_ADDRESS setting (e.g. "http://127.0.0.1:5080"), when set, replaces the
+        /// scheme and host of an address and keeps its path; unset, the address is used as written.
+        /// </summary>
+        private static string ShaamAddress(string uri)
+        {
+            string address = Environment.GetEnvironmentVariable("IRS_OPENAPI_ADDRESS");
+            if (string.IsNullOrWhiteSpace(address))
+                return uri;
+            return address.TrimEnd('/') + uri.Substring(uri.IndexOf("/shaam/"));
         }
         /// <summary>
         /// Dispose only logs and sets the flag. The service holds no handles between calls, because
@@ -1145,10 +1156,9 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             FileStreamOpen.Close();
 
                             // Line format after decryption: user ID, then access token, then
-                            // refresh token. Splitting on "\r\n" relies on AppendLine's Windows
-                            // line ending.
+                            // refresh token, each ended by AppendLine's Environment.NewLine.
                             string[] tokenInfoArr =
-                                OAUtils.Decrypt(encryptedStr, _irsKey).Split("\r\n");
+                                OAUtils.Decrypt(encryptedStr, _irsKey).Split(Environment.NewLine);
                             bool tokenInfoFinded = false;
                             // A ">= 3" test accepts both layouts. The AppendLine layout leaves a
                             // trailing empty fourth element, and the new-file layout ends without
@@ -1205,7 +1215,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
 
         /// <summary>
         /// Loads this user's tokens from the encrypted file. A missing file, a different user ID,
-        /// an access token of 20 characters or fewer, or any read, decrypt or parse exception all
+        /// an access token of fewer than 20 characters, or any read, decrypt or parse exception all
         /// return OpenLoginToShaam. That result means a browser login is needed.
         /// </summary>
         private IRSOpenAPIServiceResult GetIRSTokenFromFile()
@@ -1222,7 +1232,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                         String encryptedStr = BinaryReaderOpen.ReadString();
                         FileStreamOpen.Close();
 
-                        string[] tokenInfoArr = OAUtils.Decrypt(encryptedStr, _irsKey).Split("\r\n");
+                        string[] tokenInfoArr = OAUtils.Decrypt(encryptedStr, _irsKey).Split(Environment.NewLine);
                         // Both tokens are copied before the length test, so the in-memory values
                         // change even when the result is OpenLoginToShaam.
                         if (tokenInfoArr.Length >= 3)
@@ -1231,9 +1241,8 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             {
                                 _irsAccessToken = tokenInfoArr[1];
                                 _irsRefreshToken = tokenInfoArr[2];
-                                // This check needs more than 20 characters. A token of exactly 20
-                                // characters passes the write-side checks but is refused here.
-                                if (_irsAccessToken != null && _irsAccessToken.Length > 20)
+                                // At least 20 characters, as the write-side checks require.
+                                if (_irsAccessToken != null && _irsAccessToken.Length >= 20)
                                 {
                                     tokenInfoFinded = true;
                                 }
