@@ -68,7 +68,8 @@ namespace OAIRSOpenAPIDesktop.Tests
         public void SignIn_WithASecretTheTaxAuthorityDoesNotKnow_IsRefused()
         {
             string hostFile = File.ReadAllText(Path.Combine(JalnoRelFolder.StubsFolder, "JalnoRel.exe"));
-            int secret = hostFile.IndexOf("951cfcab4375fde309d") + "951cfcab4375fde309d".Length;
+            const string secretMarker = "951cfcab4375fde309d";
+            int secret = hostFile.IndexOf(secretMarker) + secretMarker.Length;
             using JalnoRelFolder folder = new JalnoRelFolder(hostFile.Remove(secret, 144).Insert(secret, new string('x', 144)));
 
             (int status, string text) = folder.Run("ATP=1;CNM=7", _taxAuthority);
