@@ -56,26 +56,26 @@ namespace JalnoRel.OAIRSOpenApiDesktop
                     LoginToShaamUsingWebBrowser();
 
                     //initializing AccessToken &Expires In from WebBrowser and after that get TokenInformation by GetLongTimeTokenByAuthorizationCode
-                    Task listenerTask = HttpServer.Listener();
+                    // Task.Run turns a listener that cannot start (e.g. port 3039 in use) into a
+                    // faulted task instead of an unhandled exception.
+                    Task listenerTask = Task.Run(HttpServer.Listener);
                     // The listener task is polled once a second on the main thread rather than
                     // awaited, because Main is synchronous. The loop only ends when the task
-                    // finishes, whether it succeeded, faulted or was cancelled, so the IsCompleted
-                    // test right after it is always true and the else branch never runs.
+                    // finishes, whether it succeeded, faulted or was cancelled.
                     while (!listenerTask.IsCompleted)
                     {
                         Thread.Sleep(1000);
                     }
-                    // A faulted listener task still counts as completed, so a failed listener
-                    // reaches GetCodeUrl here instead of the ListenerError branch.
-                    if (listenerTask.IsCompleted)
+                    // A faulted or cancelled listener task goes to the ListenerError branch.
+                    if (listenerTask.IsCompletedSuccessfully)
                     {
                         string codeUrl = HttpServer.GetCodeUrl();
-                        // HttpServer.GetCodeUrl is expected to return the full callback URL; the
-                        // authorization code is everything after "?code=", so any further query
-                        // parameters after it stay attached to the code. For example
-                        // "/?code=abc123" gives "abc123", and the 6 skipped characters are the
-                        // length of "?code=".
-                        int startToken = codeUrl.IndexOf("?code=");
+                        // HttpServer.GetCodeUrl returns the full callback URL, or null when the
+                        // listener stopped without one; the authorization code is everything after
+                        // "?code=", so any further query parameters after it stay attached to the
+                        // code. For example "/?code=abc123" gives "abc123", and the 6 skipped
+                        // characters are the length of "?code=".
+                        int startToken = codeUrl?.IndexOf("?code=") ?? -1;
                         if (startToken != -1)
                         {
                             GetLongTimeTokenByAuthorizationCode(codeUrl.Substring(startToken + 6));
@@ -101,6 +101,11 @@ namespace JalnoRel.OAIRSOpenApiDesktop
                     while (!tInvoiceApprovalTask.IsCompleted)
                     {
                         Thread.Sleep(500);
+                    }
+                    if (!tInvoiceApprovalTask.IsCompletedSuccessfully)
+                    {
+                        AddToLog("ErrorInvoiceApprovalProcess ex: " + tInvoiceApprovalTask.Exception?.GetBaseException().Message, "E");
+                        resultToOALocal = new ResultToOALocal(eStatusResultToOALocal.ErrorInvoiceApprovalProcess);
                     }
                     break;
 

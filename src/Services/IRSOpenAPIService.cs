@@ -840,8 +840,9 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                     int retCount = 0;
                     do
                     {
-                        // Cleared on each pass, so only the last attempt's server error is
-                        // reported.
+                        // Cleared on each pass, so only the last attempt's result and server error
+                        // are reported.
+                        _lastError = IRSOpenAPIServiceResult.Success;
                         ClearShaamWebSiteReturnError();
                         retCount++;
                         var response = client.Execute(request);
@@ -1106,7 +1107,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
         /// Validates and encrypts the user ID, access token and refresh token into _irsFilePath,
         /// then keeps both tokens in memory. _lastError is not reset here, so a caller must reach
         /// this with it still Success. Any other value on entry skips every check and the write.
-        /// Exceptions are logged only, and the current _lastError is returned.
+        /// An exception, or an existing file of another user ID (left as it is), gives TokenInvalid.
         /// </summary>
         public IRSOpenAPIServiceResult UpdateIRSOpenApiFile(string token, string refreshToken)
         {
@@ -1143,7 +1144,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                     String encryptedText;
 
                     // An existing file has its tokens replaced only when its first line is this
-                    // user's ID. A mismatch is logged as invalid token info.
+                    // user's ID. A mismatch is logged as invalid token info and leaves the file.
                     if (File.Exists(_irsFilePath))
                     {
                         FileStream FileStreamOpen = new FileStream(_irsFilePath, FileMode.Open);
@@ -1177,6 +1178,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             }
                             if (!tokenInfoFinded)
                             {
+                                _lastError = IRSOpenAPIServiceResult.TokenInvalid;
                                 OAUtils.AddToLog("file tokeninfo invalid", "E");
                             }
                         }
@@ -1192,12 +1194,15 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
 
                     // FileMode.Create truncates an existing file, so the old contents are fully
                     // replaced by the new encrypted string.
-                    FileStream FileStreamCreate = new FileStream(_irsFilePath, FileMode.Create);
-                    BinaryWriter BinaryWriterCreate = new BinaryWriter(FileStreamCreate);
-                    encryptedText = OAUtils.Encrypt(sb.ToString(), _irsKey);
-                    BinaryWriterCreate.Write(encryptedText);
-                    BinaryWriterCreate.Close();
-                    FileStreamCreate.Close();
+                    if (_lastError == IRSOpenAPIServiceResult.Success)
+                    {
+                        FileStream FileStreamCreate = new FileStream(_irsFilePath, FileMode.Create);
+                        BinaryWriter BinaryWriterCreate = new BinaryWriter(FileStreamCreate);
+                        encryptedText = OAUtils.Encrypt(sb.ToString(), _irsKey);
+                        BinaryWriterCreate.Write(encryptedText);
+                        BinaryWriterCreate.Close();
+                        FileStreamCreate.Close();
+                    }
                 }
                 // The tokens are kept in memory even when validation failed and nothing was
                 // written.
@@ -1207,6 +1212,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
             }
             catch (Exception ex)
             {
+                _lastError = IRSOpenAPIServiceResult.TokenInvalid;
                 OAUtils.AddToLog("IRSOpenAPIService UpdateIRSOpenApiFile Exception :" + ex.Message, "E");
             }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
 using JalnoRel.OAIRSOpenAPIDesktop.Services;
 using Xunit;
@@ -62,6 +63,29 @@ namespace OAIRSOpenAPIDesktop.Tests
             refresh.Headers.Authorization = new AuthenticationHeaderValue("Basic",
                 OAUtils.Base64Encode(ConstDef.GetOALocalIRSClientID() + ":" + ConstDef.SetProperty()));
             Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(refresh)).StatusCode);
+
+            // A token file that holds another company's user ID is left as it is, and the sign-in fails.
+            File.Copy(Path.Combine(folder.Folder, "JalnoRelIRS7.dat"), Path.Combine(folder.Folder, "JalnoRelIRS8.dat"));
+            Assert.Equal(1, folder.Run("ATP=1;CNM=8", _taxAuthority).Status);
+            Assert.Equal("7", folder.TokenFile(8)[0]);
+        }
+
+        [Fact]
+        public void SignIn_WhileTheRedirectPortIsTaken_GivesListenerError()
+        {
+            using JalnoRelFolder folder = new JalnoRelFolder();
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 3039);
+            taken.Start();
+            try
+            {
+                Assert.Equal(3, folder.Run("ATP=1;CNM=7", _taxAuthority).Status);
+            }
+            finally
+            {
+                // The browser still follows the redirect to the taken port; it is let in and closed.
+                taken.AcceptTcpClient().Close();
+                taken.Stop();
+            }
         }
 
         [Fact]
@@ -89,6 +113,25 @@ namespace OAIRSOpenAPIDesktop.Tests
 
             Assert.Equal(0, status);
             Assert.Matches("^[0-9]{10,}$", text);
+
+            // A server error on the first attempt and an approval on the retry give the approval.
+            int port = TaxAuthority.FreePort();
+            using HttpListener flaky = new HttpListener();
+            flaky.Prefixes.Add($"http://127.0.0.1:{port}/");
+            flaky.Start();
+            Task.Run(() =>
+            {
+                foreach (int answer in new[] { 500, 200 })
+                {
+                    HttpListenerResponse response = flaky.GetContext().Response;
+                    response.StatusCode = answer;
+                    byte[] body = Encoding.UTF8.GetBytes(answer == 500 ? "{\"httpCode\":\"500\"}"
+                        : "{\"Status\":200,\"Message\":\"Invoice approved\",\"Confirmation_Number\":\"2026121400011\"}");
+                    response.OutputStream.Write(body);
+                    response.Close();
+                }
+            });
+            Assert.Equal((0, "2026121400011"), folder.Run(Approval(7), address: $"http://127.0.0.1:{port}"));
         }
 
         [Fact]

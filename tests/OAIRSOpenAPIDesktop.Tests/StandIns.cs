@@ -19,10 +19,7 @@ namespace OAIRSOpenAPIDesktop.Tests
 
         internal TaxAuthority(int accessTokenSeconds)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             Address = $"http://127.0.0.1:{port}";
             _process = Process.Start(new ProcessStartInfo("dotnet")
             {
@@ -41,6 +38,15 @@ namespace OAIRSOpenAPIDesktop.Tests
                     Thread.Sleep(100);
                 }
             }
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -76,14 +82,14 @@ namespace OAIRSOpenAPIDesktop.Tests
         }
 
         /// <summary>Runs the program and returns Result.txt: the status and the lines after it.</summary>
-        public (int Status, string Text) Run(string parameters, TaxAuthority taxAuthority = null)
+        public (int Status, string Text) Run(string parameters, TaxAuthority taxAuthority = null, string address = null)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "OAIRSOpenAPIDesktop.dll"));
             if (parameters != null)
                 start.ArgumentList.Add(parameters);
             start.Environment["PATH"] = StubsFolder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-            start.Environment["IRS_OPENAPI_ADDRESS"] = taxAuthority?.Address ?? "http://127.0.0.1:1";
+            start.Environment["IRS_OPENAPI_ADDRESS"] = address ?? taxAuthority?.Address ?? "http://127.0.0.1:1";
             using (Process program = Process.Start(start)!)
             {
                 if (!program.WaitForExit(60000))
