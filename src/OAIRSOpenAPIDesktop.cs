@@ -17,7 +17,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
             SetResultFilePath(Directory.GetCurrentDirectory(), "Result.txt");
             SetJalnoRelFilePath(Directory.GetCurrentDirectory());
            
-            AddToLog("IRSOpenApi Version: 1.02", "D");
+            AddToLog($"IRSOpenApi Version: {ConstDef.Version}", "D");
             // The previous result file is removed before any validation, so the calling program
             // never reads a stale outcome from an earlier run, even when this run fails early.
             RemoveResultToOALocalFile();
@@ -523,7 +523,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
             // on port 3039 and the per-company DAT path. The redirect address must match the port
             // HttpServer listens on for the login callback to arrive.
             using (IRSOpenAPIService service = new IRSOpenAPIService(GetOALocalIRSClientID()
-                                                                        , SetProperty(), "http://localhost:3039"
+                                                                        , SetProperty(), OALocalIRSRedirectUri
                                                                         , oALocalParams.CompanyNumber
                                                                         , GetJalnoRelFileDATPath()
                                                                         , SetPaymentDate(16)))
@@ -559,7 +559,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
         {
             AddToLog($"InvoiceApproval- 1");
             using (IRSOpenAPIService service = new IRSOpenAPIService(GetOALocalIRSClientID()
-                                                                        , SetProperty(), "http://localhost:3039"
+                                                                        , SetProperty(), OALocalIRSRedirectUri
                                                                         , oALocalParams.CompanyNumber
                                                                         , GetJalnoRelFileDATPath()
                                                                         , SetPaymentDate(16)))
@@ -583,7 +583,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
                                                                             , oALocalParams.AccDocPaymentsAmount
                                                                             , oALocalParams.AccDocVatAmount
                                                                             , oALocalParams.CustomerVatNumber, oALocalParams.AccDocRefNumber
-                                                                            , 188101
+                                                                            , OALocalAccountingSoftwareNumber
                                                                             , oALocalParams.AccDocAction);
                     AddToLog($"InvoiceApproval- 3 {result}");
                 }
@@ -615,7 +615,7 @@ namespace JalnoRel.OAIRSOpenApiDesktop
         static private void LoginToShaamUsingWebBrowser()
         {
             using (IRSOpenAPIService service = new IRSOpenAPIService(GetOALocalIRSClientID()
-                                                                        , SetProperty(), "http://localhost:3039", oALocalParams.CompanyNumber
+                                                                        , SetProperty(), OALocalIRSRedirectUri, oALocalParams.CompanyNumber
                                                                         , GetJalnoRelFileDATPath()
                                                                         , SetPaymentDate(16)))
             {

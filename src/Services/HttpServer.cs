@@ -69,9 +69,8 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
         {
             // Create the HttpListener for listening to the port and then start it
             listener = new HttpListener();
-            // Must match the port in OALocalIRSRedirectUri. HttpListener prefixes must end with a
-            // slash.
-            listener.Prefixes.Add("http://localhost:3039/");
+            // HttpListener prefixes must end with a slash.
+            listener.Prefixes.Add(ConstDef.OALocalIRSRedirectUri + "/");
             listener.Start();
 
             // Created a task that do the handling on the listener
