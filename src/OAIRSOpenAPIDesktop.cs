@@ -135,8 +135,8 @@ namespace JalnoRel.OAIRSOpenApiDesktop
             oALocalParams = new OALocalParams();
             if (dictionaryParameters.TryGetValue("ATP", out var strOaActionType))
             {
-                if (int.TryParse(strOaActionType, out int IeOaActionType))
-                    oALocalParams.OAActionType = IeOaActionType;
+                if (int.TryParse(strOaActionType, out int nOaActionType))
+                    oALocalParams.OAActionType = nOaActionType;
                 else
                 {
                     isError = true;
@@ -433,10 +433,10 @@ namespace JalnoRel.OAIRSOpenApiDesktop
                 AddToLog("AccDocPaymentsAmount missing", "E");
             }
 
-            if (dictionaryParameters.TryGetValue("ACTA", out var strstrAccDocTotalAmount)
-                    && !string.IsNullOrWhiteSpace(strstrAccDocTotalAmount))
+            if (dictionaryParameters.TryGetValue("ACTA", out var strAccDocTotalAmount)
+                    && !string.IsNullOrWhiteSpace(strAccDocTotalAmount))
             {
-                if (decimal.TryParse(strstrAccDocTotalAmount, out decimal AccDocTotalAmount))
+                if (decimal.TryParse(strAccDocTotalAmount, out decimal AccDocTotalAmount))
                 {
                     oALocalParams.AccDocTotalAmount = AccDocTotalAmount;
                     if (oALocalParams.AccDocTotalAmount <= decimal.Zero)
