@@ -572,7 +572,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                         if (response.StatusCode == HttpStatusCode.OK && response.Content != null)
                         {
                             IRSLongTimeTokenResponse? longTimeTokenResponse = JsonConvert.DeserializeObject<
-                                IRSLongTimeTokenResponse>(response.Content.ToString());
+                                IRSLongTimeTokenResponse>(response.Content);
                             if (longTimeTokenResponse != null)
                             {
                                 _longTimeTokenResponse = longTimeTokenResponse;
@@ -630,7 +630,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             if (response.Content != null)
                             {
                                 IRSLongTimeTokenErrorResponse? longTimeTokenErrorResponse = JsonConvert.DeserializeObject<
-                                    IRSLongTimeTokenErrorResponse>(response.Content.ToString());
+                                    IRSLongTimeTokenErrorResponse>(response.Content);
                                 if (longTimeTokenErrorResponse != null)
                                 {
                                     if (!string.IsNullOrWhiteSpace(longTimeTokenErrorResponse.error))
@@ -719,7 +719,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                         if (response.StatusCode == HttpStatusCode.OK && response.Content != null)
                         {
                             IRSLongTimeTokenResponse? longTimeTokenResponse = JsonConvert.DeserializeObject<
-                                IRSLongTimeTokenResponse>(response.Content.ToString());
+                                IRSLongTimeTokenResponse>(response.Content);
                             if (longTimeTokenResponse != null)
                             {
                                 _longTimeTokenResponse = longTimeTokenResponse;
@@ -770,7 +770,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             if (response.Content != null)
                             {
                                 IRSLongTimeTokenErrorResponse? longTimeTokenErrorResponse = JsonConvert.DeserializeObject<
-                                    IRSLongTimeTokenErrorResponse>(response.Content.ToString());
+                                    IRSLongTimeTokenErrorResponse>(response.Content);
                                 if (longTimeTokenErrorResponse != null)
                                 {
                                     if (!string.IsNullOrWhiteSpace(longTimeTokenErrorResponse.error))
@@ -876,7 +876,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                             }
                             else if (response.StatusCode == System.Net.HttpStatusCode.OK && response.Content != null)
                             {
-                                var jobj = (JObject)JsonConvert.DeserializeObject(response.Content.ToString());
+                                var jobj = (JObject)JsonConvert.DeserializeObject(response.Content);
                                 OAUtils.AddToLog("result IRSInvoiceApproval: " + jobj, "D");
                                 if (jobj != null)
                                 {
@@ -887,7 +887,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                                     if (!string.IsNullOrWhiteSpace(confirmationNumber) && confirmationNumber.Trim() != "0")
                                     {
                                         IRSInvoiceApprovalResponse? invoiceApprovalResponse = JsonConvert.DeserializeObject<
-                                            IRSInvoiceApprovalResponse>(response.Content.ToString());
+                                            IRSInvoiceApprovalResponse>(response.Content);
                                         if (invoiceApprovalResponse != null)
                                         {
                                             _invoiceApprovalResponse = invoiceApprovalResponse;
@@ -908,7 +908,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                                         {
                                             IRSInvoiceApprovalInvalidErrorResponse? invoiceApprovalErrorResponse =
                                                 JsonConvert.DeserializeObject<IRSInvoiceApprovalInvalidErrorResponse>(
-                                                response.Content.ToString());
+                                                response.Content);
                                             if (invoiceApprovalErrorResponse == null)
                                             {
                                                 break;
@@ -927,7 +927,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                                             // list of errors, each with its own code and message.
                                             IRSInvoiceApprovalMoreInvalidErrorResponse? invoiceApprovalErrorResponse = 
                                                 JsonConvert.DeserializeObject<
-                                                IRSInvoiceApprovalMoreInvalidErrorResponse>(response.Content.ToString());
+                                                IRSInvoiceApprovalMoreInvalidErrorResponse>(response.Content);
                                             if (invoiceApprovalErrorResponse == null)
                                             {
                                                 break;
@@ -984,7 +984,7 @@ namespace JalnoRel.OAIRSOpenAPIDesktop.Services
                                 if (response.Content != null)
                                 {
                                     IRSInvoiceApprovalHttpErrorResponse? invoiceApprovalErrorResponse = JsonConvert.DeserializeObject<
-                                        IRSInvoiceApprovalHttpErrorResponse>(response.Content.ToString());
+                                        IRSInvoiceApprovalHttpErrorResponse>(response.Content);
                                     if (invoiceApprovalErrorResponse != null)
                                     {
                                         if (!string.IsNullOrWhiteSpace(invoiceApprovalErrorResponse.httpCode))
